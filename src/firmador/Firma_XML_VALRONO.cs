@@ -12,6 +12,9 @@ using System.Xml;
 
 using System.Security.Cryptography.X509Certificates;
 using Mono.Security.X509;
+using X509Store = System.Security.Cryptography.X509Certificates.X509Store;
+using X509Extension = System.Security.Cryptography.X509Certificates.X509Extension;
+using X509Chain = System.Security.Cryptography.X509Certificates.X509Chain;
 
 namespace Firma_XML_VALRONO_v1
 {
