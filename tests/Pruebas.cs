@@ -22,12 +22,13 @@ namespace Firma_XML_VALRONO_Pruebas
 		{
 			string carpeta = AppDomain.CurrentDomain.BaseDirectory;
 			string pfx = Path.Combine(carpeta, "firmante.pfx");
+			string desechable = Path.Combine(carpeta, "almacen");
 
-			if (Directory.Exists(Path.Combine(carpeta, "almacen")))
+			if (Directory.Exists(desechable))
 			{
-				Directory.Delete(Path.Combine(carpeta, "almacen"), true);
+				Directory.Delete(desechable, true);
 			}
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(carpeta, "almacen"));
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", desechable);
 
 			ProcessStartInfo certmgr = new ProcessStartInfo("certmgr", "-importKey -c -p prueba My \"" + pfx + "\"");
 			certmgr.UseShellExecute = false;
