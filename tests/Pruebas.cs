@@ -17,7 +17,7 @@ namespace Firma_XML_VALRONO_Pruebas
 		static readonly X509Certificate2 Certificado;
 		static Form ventana;
 
-		// Almacén desechable en la carpeta de las pruebas (Mono lo busca bajo XDG_CONFIG_HOME), con el firmante de prueba y su clave
+		// Almacén desechable en la carpeta de las pruebas (Mono lo busca bajo XDG_CONFIG_HOME), con el firmante de prueba y su clave, también como raíz de confianza
 		static Pruebas()
 		{
 			string carpeta = AppDomain.CurrentDomain.BaseDirectory;
@@ -42,6 +42,28 @@ namespace Firma_XML_VALRONO_Pruebas
 			almacen.Open(OpenFlags.ReadWrite);
 			almacen.Add(Certificado);
 			almacen.Close();
+			almacen = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+			almacen.Open(OpenFlags.ReadWrite);
+			almacen.Add(Certificado);
+			almacen.Close();
+		}
+
+		// Hace la llamada sin el firmante de prueba entre las raíces de confianza
+		static string Sin_Raiz(Func<string> llamada)
+		{
+			X509Store confianza = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+			confianza.Open(OpenFlags.ReadWrite);
+			confianza.Remove(Certificado);
+
+			try
+			{
+				return llamada();
+			}
+			finally
+			{
+				confianza.Add(Certificado);
+				confianza.Close();
+			}
 		}
 
 		// Responde con "respuesta" la primera ventana modal que abre la llamada y la deja en "ventana"
@@ -105,6 +127,7 @@ namespace Firma_XML_VALRONO_Pruebas
 
 			Assert.Equal("NODOK(1-0)", componente.Validar_Firma(firmado.Replace(">Contrato<", ">Contrato alterado<")));
 			Assert.Equal("NODOK(cantidad de firmas y certificados incorrecta)", componente.Validar_Firma(firmado.Replace("</data>", "<Signature /></data>")));
+			Assert.Equal("NODOK(1-0)", Sin_Raiz(() => componente.Validar_Firma(firmado)));
 		}
 
 		[Fact]
@@ -132,22 +155,10 @@ namespace Firma_XML_VALRONO_Pruebas
 		public void Valida_Cadena_Confianza_exige_la_raiz_en_el_almacen()
 		{
 			Firma_XML_VALRONO componente = new Firma_XML_VALRONO();
-			X509Store confianza = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
 
 			Con_Ventana(() => { componente.Obtener_Certificado(); return null; });
-			Assert.Equal("UntrustedRoot", componente.Valida_Cadena_Confianza());
-
-			confianza.Open(OpenFlags.ReadWrite);
-			confianza.Add(Certificado);
-			try
-			{
-				Assert.Equal("OK", componente.Valida_Cadena_Confianza());
-			}
-			finally
-			{
-				confianza.Remove(Certificado);
-				confianza.Close();
-			}
+			Assert.Equal("UntrustedRoot", Sin_Raiz(componente.Valida_Cadena_Confianza));
+			Assert.Equal("OK", componente.Valida_Cadena_Confianza());
 		}
 
 		[Fact]
@@ -208,6 +219,7 @@ namespace Firma_XML_VALRONO_Pruebas
 			Assert.Equal("-El RUN del firmante es diferente al del titular del certificado", Firmar(Documento, run: "123456789"));
 			Assert.Equal("-El certificado aún no esta vigente", Firmar(Documento.Replace("2020", "1949")));
 			Assert.Equal("-El certificado ha expirado", Firmar(Documento.Replace("2020", "3000")));
+			Assert.EndsWith("-Debe instalar el certificado raíz o intermedio (UntrustedRoot)", Sin_Raiz(() => Firmar(Documento)));
 		}
 
 		[Fact]

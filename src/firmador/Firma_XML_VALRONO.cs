@@ -589,6 +589,11 @@ namespace Firma_XML_VALRONO_v1
 						if (retorno_crl != "OK")
 						{
 							salida = salida + retorno_crl;
+
+							if (retorno_crl == "-El certificado esta revocado")
+							{
+								return salida;
+							}
 						}
 					}
 					catch (Exception e)
@@ -618,6 +623,7 @@ namespace Firma_XML_VALRONO_v1
 						if (cadena != "OK")
 						{
 							salida = salida + "-Debe instalar el certificado raíz o intermedio (" + cadena + ")";
+							return salida;
 						}
 					}
 					catch (Exception e)
@@ -815,7 +821,7 @@ namespace Firma_XML_VALRONO_v1
 						// Cargar la firma en el objeto SignedXML y validarla
 	
 						signedXml_.LoadXml((XmlElement)nodeList_[contador]);
-						retorno_firma = signedXml_.CheckSignature(cert2, true);
+						retorno_firma = signedXml_.CheckSignature(cert2, false);
 
 						if (retorno_firma)
 						{
