@@ -62,7 +62,6 @@ namespace Firma_XML_VALRONO_v1
 			String RUN_titular = null;
 			String RUN_propietario = null;
 
-			String nombre_extension = null;
 			String valor_extension = null;
 
 			RUN_titular = "";
@@ -73,7 +72,6 @@ namespace Firma_XML_VALRONO_v1
 			while (ExtensionEnumerador.MoveNext())
 			{
 				Extension = ExtensionEnumerador.Current;
-				nombre_extension = Extension.Oid.FriendlyName;
 				valor_extension = Extension.Oid.Value;
 
 				switch (valor_extension)
@@ -120,8 +118,7 @@ namespace Firma_XML_VALRONO_v1
 			Int32 caracteres_a_procesar = 0;
 
 			String extension_ = extension.Format(false).Replace(" ", "");
-			String[] valores = new String[3];
-			valores = extension_.Split("=".ToCharArray());
+			String[] valores = extension_.Split("=".ToCharArray());
 			extension_ = valores[1].Substring(4);
 			RUT = "";
 
@@ -236,17 +233,15 @@ namespace Firma_XML_VALRONO_v1
 		{
 			try
 			{
-				DateTime fhoy = new DateTime();
 				DateTime fecha_inicio = new DateTime();
 				DateTime fecha_termino = new DateTime();
 
-				fhoy = fecha_hoy;
 				fecha_inicio = Convert.ToDateTime(certificado.GetEffectiveDateString());
 				fecha_termino = Convert.ToDateTime(certificado.GetExpirationDateString());
 
-				if (fecha_inicio <= fhoy)
+				if (fecha_inicio <= fecha_hoy)
 				{
-					if (fecha_termino >= fhoy)
+					if (fecha_termino >= fecha_hoy)
 					{
 						return "OK";
 					}
@@ -287,7 +282,6 @@ namespace Firma_XML_VALRONO_v1
 
 				try // Extrae el certificado de un xml firmado
 				{
-					KeyInfoX509Data KeyInfoData = new KeyInfoX509Data();
 					byte[] rawcert = null;
 
 					ValorCertificado_xml = xmlDoc.GetElementsByTagName("X509Certificate").Item(num_nodo_signature - 1).InnerText;
@@ -321,8 +315,7 @@ namespace Firma_XML_VALRONO_v1
 				}
 			}
 
-			String[] url_split = new String[2];
-			url_split = url.Split("=".ToCharArray());
+			String[] url_split = url.Split("=".ToCharArray());
 			url = url_split[1];
 			return url;
 		}
@@ -652,9 +645,6 @@ namespace Firma_XML_VALRONO_v1
 
 					//---------------- Construye el nodo con el sellado de tiempo y lo agrega al nodo <object>
 
-					string XTimeStamp = "";
-					XTimeStamp = fechactual;
-
 					// Construcción del nodo
 
 					XmlDocument xmlPropFirma;
@@ -667,7 +657,7 @@ namespace Firma_XML_VALRONO_v1
 					xmlPropFirma.AppendChild(nodoXObject);
 
 					nodoxsignatureProperty = xmlPropFirma.CreateNode(XmlNodeType.Element, "", "X509TimeStamp", "");
-					nodoxsignatureProperty.InnerText = XTimeStamp;
+					nodoxsignatureProperty.InnerText = fechactual;
 					xmlPropFirma.SelectSingleNode("Datos_Firma").AppendChild(nodoxsignatureProperty);
 
 					System.Security.Cryptography.Xml.DataObject Object;
@@ -990,7 +980,7 @@ namespace Firma_XML_VALRONO_v1
 				Int32 total_firmas_actuales = nodeList_.Count;
 
 				String valor = null;
-				String[] valores = new String[3];
+				String[] valores = null;
 
 				Int32 total_firmas_segun_actuales = 0;
 				Int32 correlativo_nodo = 0;
