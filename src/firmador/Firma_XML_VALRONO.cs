@@ -415,30 +415,30 @@ namespace Firma_XML_VALRONO_v1
 
 				try
 				{
-					fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "dd-MM-yyyy HH:mm:ss", culture);
+					fecha_hoy = DateTime.ParseExact(fecha_servidor, "dd-MM-yyyy HH:mm:ss", culture);
 				}
 				catch
 				{
 					try
 					{
-						fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "dd/MM/yyyy HH:mm:ss", culture);
+						fecha_hoy = DateTime.ParseExact(fecha_servidor, "dd/MM/yyyy HH:mm:ss", culture);
 					}
 					catch
 					{
 						try
 						{
-							fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "MM-dd-yyyy HH:mm:ss", culture);
+							fecha_hoy = DateTime.ParseExact(fecha_servidor, "MM-dd-yyyy HH:mm:ss", culture);
 						}
 						catch
 						{
 							try
 							{
-								fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "MM/dd/yyyy HH:mm:ss", culture);
+								fecha_hoy = DateTime.ParseExact(fecha_servidor, "MM/dd/yyyy HH:mm:ss", culture);
 							}
 							catch (Exception e)
 							{
 								errores++;
-								salida = salida + "-No se puede obtener la fecha actual del servidor (e2-" + e.Message + "--" + fecha_servidor + "--" + fechactual.ToString() + ")";
+								salida = salida + "-No se puede obtener la fecha actual del servidor (e2-" + e.Message + "--" + fecha_servidor + "--" + fechactual + ")";
 							}
 						}
 					}
