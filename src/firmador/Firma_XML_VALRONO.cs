@@ -782,7 +782,7 @@ namespace Firma_XML_VALRONO_v1
 			Boolean retorno_firma = false;
 			String resultado;
 
-			Int32 cant_nodos_principal = 0;
+			Int32 cant_nodos_certificado = 0;
 			Int32 cant_nodos_signature = 0;
 
 			try
@@ -792,10 +792,10 @@ namespace Firma_XML_VALRONO_v1
 
 				// Contar la cantidad de nodos de firmas y certificados, si no es la misma es porq viene alterado
 
-				cant_nodos_principal = Validador.GetElementsByTagName("X509Certificate").Count;
+				cant_nodos_certificado = Validador.GetElementsByTagName("X509Certificate").Count;
 				cant_nodos_signature = Validador.GetElementsByTagName("Signature").Count;
 
-				if (cant_nodos_principal == cant_nodos_signature)
+				if (cant_nodos_certificado == cant_nodos_signature)
 				{
 					XmlNodeList nodeList_;
 					nodeList_ = Validador.GetElementsByTagName("Signature");
