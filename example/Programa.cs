@@ -37,7 +37,7 @@ class Programa
 			case "GetInterfaceSafetyOptions":
 				Guid iid = Guid.Empty;
 				int soportadas, habilitadas;
-				((IObjectSafety)componente).GetInterfaceSafetyOptions(ref iid, out soportadas, out habilitadas);
+				componente.GetInterfaceSafetyOptions(ref iid, out soportadas, out habilitadas);
 				Console.WriteLine((ObjectSafetyOptions)soportadas + " / " + (ObjectSafetyOptions)habilitadas);
 				break;
 		}
